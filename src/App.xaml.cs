@@ -44,7 +44,7 @@ public partial class App : Application
             var dir = args[idx + 1];
             if (!quiet)
             {
-                var confirm = MessageBox.Show($"Удалить «{InstallationService.AppTitle}» из:\n{dir}?",
+                var confirm = MessageBox.Show($"Удалить «{InstallationService.ProductName}» из:\n{dir}?",
                                               "Удаление", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (confirm != MessageBoxResult.Yes) { Shutdown(); return; }
             }

@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         if (AppProcess.CountRunning(target) == 0) return true;
 
         var choice = MessageBox.Show(
-            $"«{InstallationService.AppTitle}» сейчас запущен.\n\n" +
+            $"«{InstallationService.ProductName}» сейчас запущен.\n\n" +
             "Установщик не может обновить запущенное приложение.\n\n" +
             "«Да» — закрыть его автоматически и продолжить установку.\n" +
             "«Нет» — я закрою вручную (установка будет отменена).",
