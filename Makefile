@@ -15,5 +15,7 @@ payload:
 installer: payload
 	dotnet publish src -c Release -r win-x64 -p:PayloadZip=$(PAYLOAD) -o $(BUILD)/installer
 
+# The tests' package also holds a folder entry written with Windows separators.
 test: payload
+	python3 -c 'import zipfile; zipfile.ZipFile("$(PAYLOAD)", "a").writestr("payload\\lib\\", "")'
 	dotnet test tests -p:PayloadZip=$(PAYLOAD)

@@ -112,9 +112,11 @@ public partial class MainWindow : Window
 
             case 1:
                 // Installation starts only when no copy is running in the target folder, or all of
-                // them were closed.
+                // them were closed. Next and Back stay disabled meanwhile, so no second install starts.
+                btnNext.IsEnabled = btnBack.IsEnabled = false;
                 if (await EnsureAppClosedAsync())
                     await RunInstallAsync();
+                btnNext.IsEnabled = btnBack.IsEnabled = true;
                 break;
 
             case 3:

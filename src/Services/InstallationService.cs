@@ -74,11 +74,11 @@ public class InstallationService
             using var archive = new ZipArchive(ms, ZipArchiveMode.Read);
 
             // Backslashes are normalised so archives written with Windows separators still match
-            // the prefix. Entries ending in "/" are folder markers with no content and are
+            // the prefix. Entries ending in "/" or "\" are folder markers with no content and are
             // skipped.
             var entries = archive.Entries
                 .Where(e => e.FullName.Replace('\\', '/').StartsWith(PayloadPrefix, StringComparison.Ordinal) &&
-                            !e.FullName.EndsWith("/", StringComparison.Ordinal))
+                            !e.FullName.Replace('\\', '/').EndsWith("/", StringComparison.Ordinal))
                 .ToList();
 
             // Fails before the target folder is created or any running copy is closed.
