@@ -95,7 +95,7 @@ public class InstallationService
             // A missing exe only adds a warning. The shortcuts and registry entry are still
             // pointed at the expected exe path.
             if (!entries.Any(e => e.FullName.Replace('\\', '/')
-                    .Equals("payload/" + AppExeName, StringComparison.OrdinalIgnoreCase)))
+                    .Equals(PayloadPrefix + AppExeName, StringComparison.OrdinalIgnoreCase)))
             {
                 log.AppendLine($"ВНИМАНИЕ: {AppExeName} не найден в пакете — ярлык может быть неверным.");
             }
