@@ -49,8 +49,7 @@ public partial class App : Application
                 if (confirm != MessageBoxResult.Yes) { Shutdown(); return; }
             }
 
-            var service = new Services.UninstallationService();
-            var result = service.Uninstall(dir, null);
+            var result = new UninstallationService().Uninstall(dir, null);
 
             if (!quiet)
                 MessageBox.Show(result.Summary, "Удаление",
@@ -71,12 +70,11 @@ public partial class App : Application
             // the one that is running.
             System.IO.File.Copy(System.Environment.ProcessPath!, temp, overwrite: true);
 
-            var psiCopy = new System.Diagnostics.ProcessStartInfo(temp)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(temp)
             {
                 UseShellExecute = true,
                 Arguments = "--uninstall --relocated \"" + currentDir + "\"" + (quiet ? " --quiet" : ""),
-            };
-            System.Diagnostics.Process.Start(psiCopy);
+            });
         }
         catch (System.Exception ex)
         {
