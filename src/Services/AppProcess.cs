@@ -67,9 +67,8 @@ public static class AppProcess
     public static int CountRunning(string installDir)
     {
         var procs = Find(installDir);
-        int count = procs.Count;
         foreach (var p in procs) p.Dispose();
-        return count;
+        return procs.Count;
     }
 
     /// <summary>
